@@ -14,7 +14,7 @@ internal static class Program
             Console.Error.WriteLine("O áudio nativo requer Windows 10 versão 2004 (build 19041) ou mais recente.");
             return 2;
         }
-        if (args.Length < 1 || !uint.TryParse(args[0], out var currentProcessId))
+        if (args.Length < 1 || !uint.TryParse(args[0], out var rennotecProcessId))
         {
             Console.Error.WriteLine("Uso: rennotec-audio-capture.exe <rennotec-process-id> [screen|window] [target-process-id]");
             return 2;
@@ -53,7 +53,7 @@ internal static class Program
                 Console.Error.WriteLine("Não foi possível identificar o processo de áudio da janela selecionada.");
                 return 3;
             }
-            var routeProcessId = kind == "window" && hasTargetProcess ? parsedTargetProcessId : currentProcessId;
+            var routeProcessId = kind == "window" && hasTargetProcess ? parsedTargetProcessId : rennotecProcessId;
             var mode = kind == "window" && hasTargetProcess ? ProcessLoopbackMode.IncludeTargetProcessTree : ProcessLoopbackMode.ExcludeTargetProcessTree;
             Console.Error.WriteLine($"AUDIO_ROUTE kind={kind} target={routeProcessId} mode={mode}");
             await Capture(routeProcessId, mode, output, cancellation.Token);
